@@ -10,7 +10,6 @@ using Microsoft.Toolkit.Win32.UI.Controls.Interop.WinRT;
 using Newtonsoft.Json;
 using outlook2jira.RemoteClient;
 using outlook2jira.Settings;
-using SHDocVw;
 
 namespace outlook2jira
 {

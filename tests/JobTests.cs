@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Toolkit.Forms.UI.Controls;
+using Newtonsoft.Json.Linq;
+using outlook2jira;
+using Xunit;
+
+/// <summary>
+/// Each test starts the Jira stand-in afresh, runs the program through its start as a user does,
+/// and reads what the stand-in stored and logged.
+/// </summary>
+public class JobTests : IDisposable
+{
+    private const string Url = "http://127.0.0.1:8090";
+    private readonly Process _jira;
+    private readonly List<string> _requests = new List<string>();
+    private readonly List<string> _messageBoxes = new List<string>();
+
+    public JobTests()
+    {
+        string stubs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs");
+        _jira = Process.Start(new ProcessStartInfo("python3", stubs + "/jira.py 8090 admin:admin first+jira@example.com:secret")
+        {
+            UseShellExecute = false,
+            RedirectStandardError = true
+        });
+        _jira.ErrorDataReceived += (sender, e) => { lock (_requests) _requests.Add(e.Data); };
+        _jira.BeginErrorReadLine();
+        for (int i = 0; i < 100 && Requests("listening") == 0; i++)
+        {
+            Thread.Sleep(50);
+        }
+    }
+
+    public void Dispose()
+    {
+        _jira.Kill();
+        _jira.WaitForExit();
+    }
+
+    private int Requests(string line)
+    {
+        lock (_requests) return _requests.Count(request => request != null && request.Contains(line));
+    }
+
+    /// <summary>
+    /// Runs the start with the mail's fields and two attachments; onTick sees the view every
+    /// 100 ms while the window is open. Message boxes are closed and their captions kept.
+    /// </summary>
+    private void Start(int index, string projectId, Action<WebView> onTick)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "a.txt"), "first file");
+        File.WriteAllText(Path.Combine(folder, "b.txt"), "second file");
+        JObject mail = new JObject
+        {
+            ["Summary"] = "Printer \"Floor 2\" isn't working",
+            ["Description"] = "Line one with 'quotes' and \"more\"\nLine two",
+            ["CustomField"] = new JArray(
+                new JObject { ["Id"] = "customfield_10100", ["Value"] = "anna@example.com" },
+                new JObject { ["Id"] = "customfield_10101", ["Value"] = "2018-11-30T00:25:00.000+0100" }),
+            ["Attachments"] = new JArray(Path.Combine(folder, "a.txt"), Path.Combine(folder, "b.txt"))
+        };
+        File.WriteAllText(Path.Combine(folder, "mail.json"), mail.ToString());
+
+        using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            timer.Tick += (sender, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (form is CreateIssueWebView)
+                    {
+                        onTick((WebView)form.Controls[0]);
+                    }
+                    else if (form.GetType().Name.Contains("MessageBox"))
+                    {
+                        _messageBoxes.Add(form.Text);
+                        form.Close();
+                    }
+                }
+            };
+            timer.Start();
+            Program.Main(new[] { index.ToString(), projectId, "10001", Path.Combine(folder, "mail.json"), "assign" });
+        }
+    }
+
+    /// <summary>
+    /// Clicks Create once, when the filled form is shown.
+    /// </summary>
+    private static Action<WebView> SubmitWhenShown()
+    {
+        bool submitted = false;
+        return view =>
+        {
+            if (view.Visible && !submitted)
+            {
+                submitted = true;
+                view.InvokeScript("eval", new[] { "document.getElementById('create-issue-submit').click();" });
+            }
+        };
+    }
+
+    private static JObject Issue(string key)
+    {
+        using (HttpClient client = new HttpClient())
+        {
+            client.DefaultRequestHeaders.Add("Authorization", "Basic YWRtaW46YWRtaW4=");
+            HttpResponseMessage response = client.GetAsync(Url + "/rest/api/2/issue/" + key).Result;
+            return response.IsSuccessStatusCode ? JObject.Parse(response.Content.ReadAsStringAsync().Result) : null;
+        }
+    }
+
+    [Fact]
+    public void ServerCreatesIssueWithFieldsAndAttachments()
+    {
+        Start(0, "10000", SubmitWhenShown());
+
+        JObject fields = (JObject)Issue("TEST-1")["fields"];
+        Assert.Equal("Printer \"Floor 2\" isn't working", (string)fields["summary"]);
+        Assert.Equal("Line one with 'quotes' and \"more\"\nLine two", (string)fields["description"]);
+        Assert.Equal("anna@example.com", (string)fields["customfield_10100"]);
+        // The page's date-picker pattern is dd.MM.yyyy HH:mm; the tests run with TZ=UTC.
+        Assert.Equal("29.11.2018 23:25", (string)fields["customfield_10101"]);
+        Assert.Equal("admin", (string)fields["assignee"]);
+        Assert.Equal(new[] { "a.txt:first file", "b.txt:second file" },
+            fields["attachment"].Select(file => file["filename"] + ":" + file["content"]));
+        Assert.Null(Issue("TEST-2"));
+    }
+}
