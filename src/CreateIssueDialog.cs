@@ -44,7 +44,10 @@ namespace outlook2jira
                 string url = _userProperties.getJiraUrl(_index) + "/rest/api/2/issue/" + issueKey + "/attachments";
                 // Sent off the UI thread and waited for, so that the files are added before the window closes.
                 HttpResponseMessage response = Task.Run(() => client.PostAsync(url, content)).Result;
-                _logger.Debug("AddAttachmentsAfterIssueCreation: " + issueKey + ", " + _attachments.Length + " file(s): " + response.StatusCode);
+                if (_userProperties.isLogging())
+                {
+                    _logger.Debug("AddAttachmentsAfterIssueCreation: " + issueKey + ", " + _attachments.Length + " file(s): " + response.StatusCode);
+                }
             }
         }
     }

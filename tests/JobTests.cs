@@ -4,11 +4,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Toolkit.Forms.UI.Controls;
 using Newtonsoft.Json.Linq;
 using outlook2jira;
+using outlook2jira.Settings;
 using Xunit;
 
 /// <summary>
@@ -51,7 +53,7 @@ public class JobTests : IDisposable
 
     /// <summary>
     /// Runs the start with the mail's fields and two attachments; onTick sees the view every
-    /// 100 ms while the window is open. Message boxes are closed and their captions kept.
+    /// 100 ms while the window is open, 30 s at most. Message boxes are closed and their captions kept.
     /// </summary>
     private void Start(int index, string projectId, Action<WebView> onTick)
     {
@@ -70,10 +72,16 @@ public class JobTests : IDisposable
         };
         File.WriteAllText(Path.Combine(folder, "mail.json"), mail.ToString());
 
+        int ticks = 0;
         using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 })
         {
             timer.Tick += (sender, e) =>
             {
+                // A broken job leaves the window open: it is closed after 30 s.
+                if (++ticks == 300)
+                {
+                    Application.OpenForms.OfType<CreateIssueWebView>().First().Close();
+                }
                 foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
                 {
                     if (form is CreateIssueWebView)
@@ -92,18 +100,34 @@ public class JobTests : IDisposable
         }
     }
 
+    private const string Create = "document.getElementById('create-issue-submit').click();";
+
     /// <summary>
-    /// Clicks Create once, when the filled form is shown.
+    /// Each time the view is shown, runs the next of the scripts: the user's changes and clicks.
     /// </summary>
-    private static Action<WebView> SubmitWhenShown()
+    private static Action<WebView> WhenShown(params string[] scripts)
     {
-        bool submitted = false;
+        int shown = 0;
         return view =>
         {
-            if (view.Visible && !submitted)
+            if (view.Visible && shown < scripts.Length)
             {
-                submitted = true;
-                view.InvokeScript("eval", new[] { "document.getElementById('create-issue-submit').click();" });
+                view.InvokeScript("eval", new[] { scripts[shown++] });
+            }
+        };
+    }
+
+    /// <summary>
+    /// Closes the window a second after the condition holds, as the user would.
+    /// </summary>
+    private static Action<WebView> CloseWhen(Func<bool> condition)
+    {
+        int ticks = 0;
+        return view =>
+        {
+            if (condition() && ++ticks == 10)
+            {
+                view.FindForm().Close();
             }
         };
     }
@@ -121,7 +145,7 @@ public class JobTests : IDisposable
     [Fact]
     public void ServerCreatesIssueWithFieldsAndAttachments()
     {
-        Start(0, "10000", SubmitWhenShown());
+        Start(0, "10000", WhenShown(Create));
 
         JObject fields = (JObject)Issue("TEST-1")["fields"];
         Assert.Equal("Printer \"Floor 2\" isn't working", (string)fields["summary"]);
@@ -133,5 +157,55 @@ public class JobTests : IDisposable
         Assert.Equal(new[] { "a.txt:first file", "b.txt:second file" },
             fields["attachment"].Select(file => file["filename"] + ":" + file["content"]));
         Assert.Null(Issue("TEST-2"));
+    }
+
+    [Fact]
+    public void RejectedSubmitKeepsTheFormForTheNextSubmit()
+    {
+        Start(0, "10000", WhenShown("document.getElementById('summary').value = '';" + Create,
+            "document.getElementById('summary').value = 'Second try';" + Create));
+
+        Assert.Equal("Second try", (string)Issue("TEST-1")["fields"]["summary"]);
+        Assert.Equal(2, Issue("TEST-1")["fields"]["attachment"].Count());
+        Assert.Null(Issue("TEST-2"));
+    }
+
+    [Fact]
+    public void LeavingTheFormClosesWithoutIssue()
+    {
+        Start(0, "10000", WhenShown("document.getElementById('cancel').click();"));
+
+        Assert.Null(Issue("TEST-1"));
+    }
+
+    [Fact]
+    public void FailedLoadShowsTheErrorAndTriesOnceMore()
+    {
+        O2JSettings.Settings.Jira[0].Password = "wrong";
+        try
+        {
+            Start(0, "10000", CloseWhen(() => _messageBoxes.Count >= 2));
+        }
+        finally
+        {
+            O2JSettings.Settings.Jira[0].Password = "admin";
+        }
+
+        Assert.Equal(new[] { "Error", "Error" }, _messageBoxes);
+        Assert.Equal(2, Requests("GET /secure/CreateIssue.jspa"));
+    }
+
+    [Fact]
+    public void PageWithoutFormIsReloadedOnce()
+    {
+        string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "outlook2jira.log");
+        Func<int> logged = () => File.Exists(log) ? Regex.Matches(File.ReadAllText(log), "Probably CreateIssue page could not be displayed").Count : 0;
+        int before = logged();
+
+        Start(0, "99999", CloseWhen(() => Requests("GET /secure/CreateIssue.jspa") >= 2));
+
+        Assert.Equal(2, Requests("GET /secure/CreateIssue.jspa"));
+        Assert.Equal(before + 2, logged());
+        Assert.Empty(_messageBoxes);
     }
 }
