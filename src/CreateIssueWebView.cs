@@ -168,7 +168,7 @@ namespace outlook2jira
             webView1.NavigationCompleted += LoginToJiraCloud;
             // The username is escaped so that characters like '+' or spaces keep the query string
             // intact.
-            Uri uri = new Uri("https://id.atlassian.com/login?email=" + Uri.EscapeUriString(_jiraUsername));
+            Uri uri = new Uri("https://id.atlassian.com/login?email=" + Uri.EscapeDataString(_jiraUsername));
             webView1.Navigate(uri);
         }
 
@@ -266,8 +266,6 @@ namespace outlook2jira
             {
 
             }
-
-            webView1.NavigationStarting += WaitForCloudLoginCompleted;
 
             // start countdown to check if login was unsuccessful
             _dispatcherTimer.Tick += new EventHandler(DispatcherTimerCheckForCloudLoginFailure);

@@ -34,6 +34,7 @@ public class JobTests : IDisposable
         });
         _jira.ErrorDataReceived += (sender, e) => { lock (_requests) _requests.Add(e.Data); };
         _jira.BeginErrorReadLine();
+        Environment.SetEnvironmentVariable("WEBVIEW_HOST_MAP", "id.atlassian.com=127.0.0.1:8090");
         for (int i = 0; i < 100 && Requests("listening") == 0; i++)
         {
             Thread.Sleep(50);
@@ -132,6 +133,12 @@ public class JobTests : IDisposable
         };
     }
 
+    private static int Logged(string text)
+    {
+        string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "outlook2jira.log");
+        return File.Exists(log) ? Regex.Matches(File.ReadAllText(log), Regex.Escape(text)).Count : 0;
+    }
+
     private static JObject Issue(string key)
     {
         using (HttpClient client = new HttpClient())
@@ -198,14 +205,44 @@ public class JobTests : IDisposable
     [Fact]
     public void PageWithoutFormIsReloadedOnce()
     {
-        string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "outlook2jira.log");
-        Func<int> logged = () => File.Exists(log) ? Regex.Matches(File.ReadAllText(log), "Probably CreateIssue page could not be displayed").Count : 0;
-        int before = logged();
+        int before = Logged("Probably CreateIssue page could not be displayed");
 
         Start(0, "99999", CloseWhen(() => Requests("GET /secure/CreateIssue.jspa") >= 2));
 
         Assert.Equal(2, Requests("GET /secure/CreateIssue.jspa"));
-        Assert.Equal(before + 2, logged());
+        Assert.Equal(before + 2, Logged("Probably CreateIssue page could not be displayed"));
         Assert.Empty(_messageBoxes);
+    }
+
+    [Fact]
+    public void CloudSignsInByScriptThenCreatesIssueOnce()
+    {
+        int filled = Logged("Set customfields");
+        Start(1, "10000", WhenShown(Create));
+
+        Assert.Equal(filled + 1, Logged("Set customfields"));
+        JObject fields = (JObject)Issue("TEST-1")["fields"];
+        Assert.Equal("first+jira@example.com", (string)fields["reporter"]);
+        Assert.Equal("Printer \"Floor 2\" isn't working", (string)fields["summary"]);
+        Assert.Equal(2, fields["attachment"].Count());
+        Assert.Null(Issue("TEST-2"));
+    }
+
+    [Fact]
+    public void CloudWrongPasswordShowsTheSignInErrorAndCloses()
+    {
+        O2JSettings.Settings.Jira[1].Password = "wrong";
+        try
+        {
+            Start(1, "10000", view => { });
+        }
+        finally
+        {
+            O2JSettings.Settings.Jira[1].Password = "secret";
+        }
+
+        Assert.Equal(new[] { "Error" }, _messageBoxes);
+        Assert.Equal(1, Requests("POST /login"));
+        Assert.Null(Issue("TEST-1"));
     }
 }
