@@ -27,7 +27,6 @@ namespace Microsoft.Toolkit.Win32.UI.Controls.Interop.WinRT
     {
         CannotConnect,
         Unauthorized = 401,
-        Forbidden = 403,
         NotFound = 404
     }
 
@@ -272,12 +271,11 @@ namespace Microsoft.Toolkit.Forms.UI.Controls
         }
 
         /// <summary>
-        /// Cookies for the page's site; setting one keeps it for the next requests.
+        /// Setting a cookie keeps it for the next requests to the page's folder, as a browser does.
         /// </summary>
         public string cookie
         {
-            get { return View.Cookies.GetCookieHeader(WebView.Map(View.Source)); }
-            set { View.Cookies.SetCookies(WebView.Map(View.Source), value); }
+            set { View.Cookies.SetCookies(new Uri(WebView.Map(View.Source), "."), value); }
         }
 
         public Element getElementById(string id)

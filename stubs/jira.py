@@ -75,6 +75,8 @@ class Jira(BaseHTTPRequestHandler):
     def page(self, user, fields):
         if not user or fields.get('pid') not in PROJECTS:
             return self.reply(200, '<html><body><div id="message">Log in or pick a project.</div></body></html>')
+        mode = SimpleCookie(self.headers.get('Cookie', '')).get('jira.editor.user.mode')
+        print('editor mode:', mode.value if mode else 'wysiwyg', file=sys.stderr)
         values = {name: html.escape(fields.get(name, ''))
                   for name in ('pid', 'issuetype', 'summary', 'description', 'customfield_10100', 'customfield_10101', 'assignee')}
         self.reply(200, FORM.format(user=user, error=fields.get('error', ''), **values),

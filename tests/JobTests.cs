@@ -172,6 +172,8 @@ public class JobTests : IDisposable
         Start(0, "10000", WhenShown("document.getElementById('summary').value = '';" + Create,
             "document.getElementById('summary').value = 'Second try';" + Create));
 
+        // The cookie set on the first load switches the editor of the page served again.
+        Assert.Equal(1, Requests("editor mode: source"));
         Assert.Equal("Second try", (string)Issue("TEST-1")["fields"]["summary"]);
         Assert.Equal(2, Issue("TEST-1")["fields"]["attachment"].Count());
         Assert.Null(Issue("TEST-2"));
