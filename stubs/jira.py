@@ -52,15 +52,22 @@ function next() {{
 </script></body></html>'''
 
 
+def fields(text):
+    return {name: values[0] for name, values in parse_qs(text, keep_blank_values=True).items()}
+
+
 class Jira(BaseHTTPRequestHandler):
+    def cookie(self, name):
+        morsel = SimpleCookie(self.headers.get('Cookie', '')).get(name)
+        return morsel.value if morsel else None
+
     def user(self):
         """The user name; False for wrong Basic credentials, None for a visitor."""
         auth = self.headers.get('Authorization', '')
         if auth.startswith('Basic '):
             name, _, password = base64.b64decode(auth[6:]).decode().partition(':')
             return name if USERS.get(name) == password else False
-        session = SimpleCookie(self.headers.get('Cookie', '')).get('session')
-        return SESSIONS.get(session.value) if session else None
+        return SESSIONS.get(self.cookie('session'))
 
     def reply(self, status, body='', kind='text/html', headers=()):
         data = body.encode()
@@ -75,21 +82,21 @@ class Jira(BaseHTTPRequestHandler):
     def page(self, user, fields):
         if not user or fields.get('pid') not in PROJECTS:
             return self.reply(200, '<html><body><div id="message">Log in or pick a project.</div></body></html>')
-        mode = SimpleCookie(self.headers.get('Cookie', '')).get('jira.editor.user.mode')
-        print('editor mode:', mode.value if mode else 'wysiwyg', file=sys.stderr)
+        print('editor mode:', self.cookie('jira.editor.user.mode') or 'wysiwyg', file=sys.stderr)
         values = {name: html.escape(fields.get(name, ''))
                   for name in ('pid', 'issuetype', 'summary', 'description', 'customfield_10100', 'customfield_10101', 'assignee')}
         self.reply(200, FORM.format(user=user, error=fields.get('error', ''), **values),
-                   headers=[('Set-Cookie', 'session=%s; Path=/' % self.login(user))])
+                   headers=[self.login(user)])
 
     def login(self, user):
+        """Starts a session for the user: the header that sets its cookie."""
         token = secrets.token_hex(8)
         SESSIONS[token] = user
-        return token
+        return 'Set-Cookie', 'session=%s; Path=/' % token
 
     def do_GET(self):
         url = urlsplit(self.path)
-        query = {name: values[0] for name, values in parse_qs(url.query).items()}
+        query = fields(url.query)
         user = self.user()
         if user is False:
             return self.reply(401, 'Unauthorized')
@@ -107,14 +114,14 @@ class Jira(BaseHTTPRequestHandler):
         body = self.rfile.read(int(self.headers.get('Content-Length', 0)))
         user = self.user()
         if url.path == '/login':
-            form = {name: values[0] for name, values in parse_qs(body.decode()).items()}
+            form = fields(body.decode())
             if USERS.get(form.get('username')) != form.get('password'):
                 return self.reply(401, 'Incorrect email address and / or password.')
-            return self.reply(200, 'OK', headers=[('Set-Cookie', 'session=%s; Path=/' % self.login(form['username']))])
+            return self.reply(200, 'OK', headers=[self.login(form['username'])])
         if not user:
             return self.reply(401, 'Unauthorized')
         if url.path == '/secure/CreateIssueDetails.jspa':
-            form = {name: values[0] for name, values in parse_qs(body.decode(), keep_blank_values=True).items()}
+            form = fields(body.decode())
             if not form.get('summary'):
                 return self.page(user, dict(form, error='You must specify a summary of the issue.'))
             key = '%s-%d' % (PROJECTS[form.pop('pid')], len(ISSUES) + 1)
