@@ -248,7 +248,8 @@ namespace outlook2jira
             }
             catch
             {
-
+                // No password field, so the view is shown and the user can sign in by hand.
+                webView1.Visible = true;
             }
         }
 
@@ -293,9 +294,10 @@ namespace outlook2jira
 
         private void WaitForCloudLoginCompleted(object sender, WebViewControlNavigationStartingEventArgs e)
         {
-            // Any starting navigation cancels the pending failure check. The timer can still be
-            // null if this fires before the first tick.
-            if (_dispatcherTimer != null)
+            // Any starting navigation cancels the pending failure check, the only step that waits
+            // 6 s; an earlier step still runs when the sign-in page moves on to its next page. The
+            // timer can still be null if this fires before the first tick.
+            if (_dispatcherTimer != null && _dispatcherTimer.Interval == TimeSpan.FromSeconds(6))
             {
                 _dispatcherTimer.Stop();
                 _dispatcherTimer.Tick -= new EventHandler(DispatcherTimerCheckForCloudLoginFailure);
@@ -310,6 +312,7 @@ namespace outlook2jira
                     _logger.Debug("WaitForCloudLoginCompleted: Jira Cloud Login completed");
                 }
                 webView1.NavigationStarting -= WaitForCloudLoginCompleted;
+                _dispatcherTimer.Stop();
                 webView1.Stop();
                 OpenCreateIssueDialog();
             }

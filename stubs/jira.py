@@ -2,12 +2,13 @@
 """Stand-in for a Jira site and its sign-in service, which cannot be had here:
     python3 stubs/jira.py PORT USER:PASSWORD ...
 It serves the create-issue form of project 10000 (key TEST), stores the issues created with it and
-their attachments, answers the REST calls that the program makes, and a sign-in page at /login.
+their attachments, answers the REST calls that the program makes, and a sign-in at /login: a page
+for the e-mail, then one for the password.
 Basic credentials or a session from the sign-in make a user; every request is logged to stderr."""
 import base64, email, email.policy, html, json, secrets, sys
 from http.cookies import SimpleCookie
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import parse_qs, urlsplit
+from urllib.parse import parse_qs, urlencode, urlsplit
 
 USERS = dict(arg.split(':', 1) for arg in sys.argv[2:])
 PROJECTS = {'10000': 'TEST'}
@@ -35,13 +36,14 @@ function $(selector) {{
 }}
 </script></body></html>'''
 
+EMAIL = '''<html><body>
+<input id="username" value="{email}"><a id="login-submit" href="/login?{query}">Continue</a></body></html>'''
+
 LOGIN = '''<html><body>
 <input id="username" value="{email}"><input id="password" type="password"><div id="error"></div>
-<button id="login-submit" onclick="next()">Continue</button><a id="start" href="https://start.atlassian.com/"></a>
+<button id="login-submit" onclick="next()">Log in</button><a id="start" href="https://start.atlassian.com/"></a>
 <script>
-var step = 1;
 function next() {{
-  if (step++ == 1) return;
   var request = new XMLHttpRequest();
   request.open('POST', '/login');
   request.send('username=' + encodeURIComponent(document.getElementById('username').value)
@@ -103,7 +105,12 @@ class Jira(BaseHTTPRequestHandler):
         if url.path == '/secure/CreateIssue.jspa':
             return self.page(user, query)
         if url.path == '/login':
-            return self.reply(200, LOGIN.format(email=html.escape(query.get('email', ''))))
+            email = query.get('email', '')
+            if 'step' not in query:
+                step = urlencode({'email': email, 'step': 'password'})
+                return self.reply(200, EMAIL.format(email=html.escape(email), query=html.escape(step)))
+            page = LOGIN if email in USERS else '<html><body><div id="message">No account for {email}.</div></body></html>'
+            return self.reply(200, page.format(email=html.escape(email)))
         issue = ISSUES.get(url.path.rpartition('/')[2])
         if url.path.startswith('/rest/api/2/issue/') and user and issue:
             return self.reply(200, json.dumps(issue), 'application/json')

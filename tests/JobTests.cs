@@ -247,4 +247,30 @@ public class JobTests : IDisposable
         Assert.Equal(1, Requests("POST /login"));
         Assert.Null(Issue("TEST-1"));
     }
+
+    [Fact]
+    public void CloudSignInPageWithoutPasswordIsShown()
+    {
+        O2JSettings.Settings.Jira[1].Username = "nobody@example.com";
+        string shown = null;
+        try
+        {
+            Start(1, "10000", view =>
+            {
+                if (view.Visible)
+                {
+                    shown = view.Source.Query;
+                    view.FindForm().Close();
+                }
+            });
+        }
+        finally
+        {
+            O2JSettings.Settings.Jira[1].Username = "first+jira@example.com";
+        }
+
+        // The sign-in page's second page has no password field for this e-mail.
+        Assert.Equal("?email=nobody%40example.com&step=password", shown);
+        Assert.Empty(_messageBoxes);
+    }
 }
