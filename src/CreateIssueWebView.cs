@@ -107,8 +107,8 @@ namespace outlook2jira
             webView1.ContentLoading -= SetCookies;
 
             // switch off rich text functionality of Jira
-            string m_oScriptText = "document.cookie = 'jira.editor.user.mode=source';";
-            webView1.InvokeScriptAsync("eval", new[] { m_oScriptText });
+            string script = "document.cookie = 'jira.editor.user.mode=source';";
+            webView1.InvokeScriptAsync("eval", new[] { script });
         }
 
         private async void SetSummaryAndDescription(object sender, WebViewControlNavigationCompletedEventArgs e)
@@ -519,9 +519,9 @@ $('bodywewew').css({'min-width':'0px'});
         /// <summary>
         /// Owner must be a CreateIssueDialog; the cast throws otherwise.
         /// </summary>
-        private void NotifyCreateIssueDialogAboutIssueCreation(String issueLink)
+        private void NotifyCreateIssueDialogAboutIssueCreation(String issueKey)
         {
-            ((CreateIssueDialog)Owner).AddAttachmentsAfterIssueCreation(issueLink);
+            ((CreateIssueDialog)Owner).AddAttachmentsAfterIssueCreation(issueKey);
         }
 
         private void CleanupAndClose()
