@@ -506,7 +506,6 @@ namespace outlook2jira
                                             $('.help-lnk').hide();
                                             $('.issue-picker-popup').hide();
                                             $('body').css({'min-width':'0px'});
-$('bodywewew').css({'min-width':'0px'});
                                             $('#page-body > #content').css({ 'border-top':'0px'});";
                     await webView1.InvokeScriptAsync("eval", new[] { script });
                 }
