@@ -87,7 +87,7 @@ namespace outlook2jira
                 // login path starts.
                 webView1.Navigate(url);
             }
-            else // JIRA_DEPLOYMENT_TYPE_SERVER
+            else // DEPLOYMENT_TYPE_SERVER
             {
                 Dictionary<string, string> heads = new Dictionary<string, string>();
                 // Basic auth is the UTF-8 "user:password" in Base64, so "u:p" becomes "dTpw".
@@ -151,7 +151,7 @@ namespace outlook2jira
                     }
                     OpenJiraCloudLoginPage();
                 }
-                else // JIRA_DEPLOYMENT_TYPE_SERVER
+                else // DEPLOYMENT_TYPE_SERVER
                 {
                     if (_logging)
                     {
