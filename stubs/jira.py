@@ -105,12 +105,12 @@ class Jira(BaseHTTPRequestHandler):
         if url.path == '/secure/CreateIssue.jspa':
             return self.page(user, query)
         if url.path == '/login':
-            email = query.get('email', '')
+            address = query.get('email', '')
             if 'step' not in query:
-                step = urlencode({'email': email, 'step': 'password'})
-                return self.reply(200, EMAIL.format(email=html.escape(email), query=html.escape(step)))
-            page = LOGIN if email in USERS else '<html><body><div id="message">No account for {email}.</div></body></html>'
-            return self.reply(200, page.format(email=html.escape(email)))
+                step = urlencode({'email': address, 'step': 'password'})
+                return self.reply(200, EMAIL.format(email=html.escape(address), query=html.escape(step)))
+            page = LOGIN if address in USERS else '<html><body><div id="message">No account for {email}.</div></body></html>'
+            return self.reply(200, page.format(email=html.escape(address)))
         issue = ISSUES.get(url.path.rpartition('/')[2])
         if url.path.startswith('/rest/api/2/issue/') and user and issue:
             return self.reply(200, json.dumps(issue), 'application/json')
